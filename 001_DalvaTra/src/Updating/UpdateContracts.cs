@@ -27,7 +27,7 @@ namespace DalvaTra.Updating {
         /// <summary>
         /// Validate runs first, so only pattern-checked version text reaches the download path.
         /// </summary>
-        public string DownloadUrl { get { Validate(); return "https://releases.example/downloads/DalvaTra-" + Version + ".zip?build=" + Build; } }
+        public string DownloadUrl { get { Validate(); return "https://updates.example/downloads/DalvaTra-" + Version + ".zip?build=" + Build; } }
     }
     [DataContract] public sealed class UpdateJob {
         [DataMember]public string Root;
