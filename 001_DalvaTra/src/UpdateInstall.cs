@@ -125,8 +125,7 @@ namespace DalvaTra {
                         foreach (SecurityIdentifier identity in identities)
                             security.AddAccessRule(new PipeAccessRule(identity, PipeAccessRights.FullControl,
                                 System.Security.AccessControl.AccessControlType.Allow));
-                        NamedPipeServerStream pipe = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 1,
-                            PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 4096, 4096, security);
+                        NamedPipeServerStream pipe = SecuredPipe(pipeName, security);
                         try {
                             // Waiting starts before the helper launches so an early connection is
                             // not missed.
@@ -210,6 +209,12 @@ namespace DalvaTra {
             }
         }
 
+        // Kept in its own method: a runtime without this constructor (.NET on Linux) then fails
+        // the job here instead of failing to compile the whole install thread.
+        static NamedPipeServerStream SecuredPipe(string name, PipeSecurity security) {
+            return new NamedPipeServerStream(name, PipeDirection.InOut, 1,
+                PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 4096, 4096, security);
+        }
         void Publish(string status, int? nextProgress = null) {
             lock (gate) { activity = status; if (nextProgress.HasValue) progress = nextProgress.Value; }
         }
