@@ -205,5 +205,24 @@ namespace DalvaTra.Tests {
                 Assert.StartsWith("HTTP/1.1 405", Request("DELETE", "/api/state"));
             }
         }
+
+        [Fact]
+        public void ServesBothPagesAndTheirScriptsAndOnlyTheDashboardMayBeFramed() {
+            using (var host = new Host()) {
+                foreach (var page in new[] { "/", "/config.html", "/dashboard.html" }) {
+                    string answer = Request("GET", page);
+                    Assert.StartsWith("HTTP/1.1 200", answer);
+                    Assert.Contains("Content-Type: text/html; charset=utf-8", answer);
+                    Assert.Contains("<script src=\"/bootstrap.js\"></script>", answer);
+                    Assert.Contains(page == "/dashboard.html" ? "frame-ancestors 'self' http://127.0.0.1:8888" : "frame-ancestors 'self'\r\n", answer);
+                }
+                foreach (var script in new[] { "/config.js", "/dashboard.js", "/bootstrap.js" }) {
+                    string answer = Request("GET", script);
+                    Assert.StartsWith("HTTP/1.1 200", answer);
+                    Assert.Contains("Content-Type: application/javascript", answer);
+                }
+                Assert.Contains("\"token\":\"" + host.Token + "\"", Request("GET", "/bootstrap.js"));
+            }
+        }
     }
 }
