@@ -77,6 +77,7 @@ namespace DalvaTra.Tests {
                 IsLapValid = true, Opponents = cars.ToList(), RawData = Map("Telemetry", tel, "SessionData", session) };
             return new GameData { GameName = "IRacing", GameRunning = true, SessionId = "s", NewData = data };
         }
+        public static Dictionary<string, object> Raw(GameData game, string part) { return (Dictionary<string, object>)((Dictionary<string, object>)game.NewData.RawData)[part]; }
         public static JObject Read(GameData game) { var manager = new PluginManager { Current = game }; return Telemetry.Read(game, manager.GetPropertyValue); }
         public static JObject Defaults() { return JObject.Parse(File.ReadAllText(Path.Combine(Host.Root, "DalvaTra", "defaults.json"))); }
     }
