@@ -288,4 +288,100 @@ namespace DalvaTra.Tests {
             Assert.Null(parse(File(null, 1)));
         }
     }
+
+    public class StandingsTests {
+        [Fact]
+        public void PracticeRanksByBestTimeWithinTheClass() {
+            var drivers = List(Driver(0, "Player", 100), Driver(1, "Fast One", 101), Driver(2, "Slow One", 102), Driver(3, "Other Class", 103, "2"), Driver(4, "Gone Driver", 104));
+            var session = Session("Practice", drivers, Map("SessionNum", 0, "SessionType", "Practice", "ResultsPositions", List(Map("CarIdx", 2, "ClassPosition", 0, "FastestTime", 97.0), Map("CarIdx", 4, "ClassPosition", 1, "FastestTime", 96.0))));
+            var game = Game(Map("CarIdxBestLapTime", List(95.0, 94.0, 97.0, 90.0, -1.0), "CarIdxLapCompleted", List(3, 4, 2, 5, 0)), session, "Practice",
+                Car("Player", true, "1", 95), Car("Fast One", false, "1", 94), Car("Slow One", false, "1", 97), Car("Other Class", false, "2", 90));
+            var drive = new Drive();
+            var state = drive.Accept(game);
+            var rows = state["standingsDrivers"].ToDictionary(r => (string)r["id"], r => (int)r["pos"]);
+            Assert.Equal(new Dictionary<string, int> { { "Fast One", 1 }, { "Player", 2 }, { "Gone Driver", 3 }, { "Slow One", 4 }, { "Other Class", 1 } }, rows);
+            Assert.Equal(4, (int)state["classCount"]);
+            Assert.Equal(2, (int)state["position"]);
+            Assert.Equal(94, (double)state["classBest"]);
+            Assert.Equal(1, (int)state["drivers"].Single(d => (string)d["id"] == "Fast One")["pos"]);
+            Raw(game, "Telemetry")["CarIdxBestLapTime"] = List(93.0, 94.0, 97.0, 90.0, -1.0);
+            state = drive.Accept(game);
+            Assert.Equal(1, (int)state["position"]);
+            Raw(game, "Telemetry")["CarIdxBestLapTime"] = List(99.0, 94.0, 97.0, 90.0, -1.0);
+            Assert.Equal(1, (int)drive.Accept(game)["position"]);
+        }
+    }
+
+    public class RaceTests {
+        readonly Drive drive = new Drive();
+        readonly Dictionary<string, object> session = Session("Race", List(Driver(0, "Player", 100), Driver(1, "Rival", 101, "1", 2500), Driver(2, "Back Marker", 102, "1", 1500)),
+            Map("SessionNum", 0, "SessionType", "Lone Qualify", "ResultsPositions", List(Map("CarIdx", 1, "ClassPosition", 0, "Position", 0), Map("CarIdx", 0, "ClassPosition", 1, "Position", 1), Map("CarIdx", 2, "ClassPosition", 2, "Position", 2))),
+            Map("SessionNum", 1, "SessionType", "Race", "SessionLaps", 20, "ResultsPositions", List(Map("CarIdx", 1, "ClassPosition", 0, "FastestTime", 90.5, "LapsComplete", 3))));
+        public RaceTests() {
+            var weekend = (Dictionary<string, object>)session["WeekendInfo"];
+            weekend["Official"] = 1; weekend["SimMode"] = "full";
+        }
+        JObject Frame(int state, double time, params object[] telemetry) {
+            var tel = Map("SessionNum", 1, "SessionState", state, "SessionTime", time, "CarIdxTrackSurface", List(3, 3, 1), "CarIdxOnPitRoad", List(false, false, false), "CarIdxSessionFlags", List(0, 0, 0));
+            foreach (var item in Map(telemetry)) tel[item.Key] = item.Value;
+            return drive.Accept(Game(tel, session, "Race", Car("Player", true), Car("Rival"), Car("Back Marker")), 1);
+        }
+        static Dictionary<string, JToken> Rows(JObject state, string field) { return state["standingsDrivers"].ToDictionary(r => (string)r["id"], r => r[field]); }
+
+        [Fact]
+        public void TheGridThenTheRaceOrderLapDifferencesAndPositionsGained() {
+            var state = Frame(2, 100, "CarIdxLapDistPct", List(0.99, 0.995, 0.985));
+            Assert.True((bool)state["gridActive"]);
+            Assert.Equal(new[] { 2, 1, 3 }, Rows(state, "pos").Values.Select(v => (int)v));
+            Assert.Equal(new[] { false, false, true }, Rows(state, "gridPending").Values.Select(v => (bool)v));
+            Assert.Equal(2, (int)state["position"]);
+            Assert.Equal(20, (int)state["lapTotal"]);
+            Assert.Equal(JTokenType.Null, state["positionGain"].Type);
+            Assert.Equal("qualifying-session", (string)state["gridStartSource"]);
+            Assert.Equal("waiting-for-start", (string)state["irStatus"]);
+            state = Frame(4, 200, "CarIdxLap", List(3, 3, 2), "CarIdxLapCompleted", List(2, 2, 1), "CarIdxLapDistPct", List(0.5, 0.4, 0.45), "CarIdxClassPosition", List(1, 2, 3));
+            Assert.False(Values.B(state["gridActive"]));
+            Assert.Equal(1, (int)state["position"]);
+            Assert.Equal(2, (int)state["raceStartPosition"]);
+            Assert.Equal(1, (int)state["positionGain"]);
+            Assert.Equal(new[] { 0, 0, -1 }, Rows(state, "lapDiff").Values.Select(v => (int)v));
+            Assert.True((bool)state["raceOrderLive"]);
+            Assert.Equal("live-estimate", (string)state["irStatus"]);
+            Assert.Equal(IRatingEstimate.Calculate(new[] { 2000.0, 2500, 1500 }, 0, 1, 3), (int)state["irGain"]);
+            state = Frame(4, 201, "CarIdxLap", List(3, 3, 2), "CarIdxLapCompleted", List(2, 2, 1), "CarIdxLapDistPct", List(0.51, 0.52, 0.46), "CarIdxClassPosition", List(2, 1, 3));
+            Assert.Equal(2, (int)state["position"]);
+            Assert.Equal(0, (int)state["positionGain"]);
+        }
+
+        [Fact]
+        public void AFinishedCarStaysFinishedAndTheEstimateIsFinal() {
+            Frame(4, 200, "CarIdxLap", List(3, 3, 2), "CarIdxLapCompleted", List(2, 2, 1), "CarIdxLapDistPct", List(0.5, 0.4, 0.45), "CarIdxClassPosition", List(2, 1, 3));
+            var state = Frame(4, 201, "CarIdxLap", List(3, 4, 2), "CarIdxLapCompleted", List(2, 3, 1), "CarIdxLapDistPct", List(0.51, 0.01, 0.46), "CarIdxClassPosition", List(2, 1, 3), "CarIdxSessionFlags", List(0, 1, 0));
+            Assert.True((bool)Rows(state, "raceFinished")["Rival"]);
+            state = Frame(4, 202, "CarIdxLap", List(3, 4, 2), "CarIdxLapCompleted", List(2, 3, 1), "CarIdxLapDistPct", List(0.52, 0.02, 0.47), "CarIdxClassPosition", List(2, 1, 3));
+            Assert.True((bool)Rows(state, "raceFinished")["Rival"]);
+            Assert.False((bool)Rows(state, "raceFinished")["Player"]);
+            Assert.Equal(1, (int)Rows(state, "resultPosition")["Rival"]);
+            Assert.Equal(90.5, (double)Rows(state, "best")["Rival"]);
+            Assert.Equal(1, (int)Rows(state, "pos")["Rival"]);
+            state = Frame(4, 203, "CarIdxLap", List(4, 4, 2), "CarIdxLapCompleted", List(3, 3, 1), "CarIdxLapDistPct", List(0.01, 0.03, 0.48), "CarIdxClassPosition", List(2, 1, 3), "CarIdxSessionFlags", List(1, 0, 0));
+            Assert.True((bool)state["raceFinished"]);
+            Assert.Equal("finished-estimate", (string)state["irStatus"]);
+            int gain = (int)state["irGain"];
+            Assert.Equal(IRatingEstimate.Calculate(new[] { 2000.0, 2500, 1500 }, 0, 2, 3), gain);
+            state = Frame(6, 204, "CarIdxLap", List(4, 4, 2), "CarIdxLapCompleted", List(3, 3, 1), "CarIdxLapDistPct", List(0.01, 0.03, 0.5), "CarIdxClassPosition", List(1, 2, 3));
+            Assert.Equal(gain, (int)state["irGain"]);
+        }
+
+        [Fact]
+        public void TheIRatingEstimateNeedsAnOfficialRace() {
+            Assert.Equal(50, IRatingEstimate.Calculate(new[] { 2000.0, 2000 }, 0, 1, 2));
+            Assert.Equal(-49, IRatingEstimate.Calculate(new[] { 2000.0, 2000 }, 0, 2, 2));
+            Assert.Null(IRatingEstimate.Calculate(new[] { 2000.0, 2000 }, 0, 3, 2));
+            Assert.Null(IRatingEstimate.Calculate(new[] { 2000.0, -1 }, 0, 1, 2));
+            Assert.Equal("not-official-race", (string)drive.Accept(Game(Map()))["irStatus"]);
+            ((Dictionary<string, object>)session["WeekendInfo"])["SimMode"] = "replay";
+            Assert.Equal("not-official-race", (string)Frame(4, 200)["irStatus"]);
+        }
+    }
 }
