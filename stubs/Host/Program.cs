@@ -32,27 +32,25 @@ static class Host {
         AppDomain.CurrentDomain.ProcessExit += (s, e) => Stop();
         // Sleeping between frames keeps them at least 50 ms apart, so the plug-in drops none.
         new Thread(() => { for (;;) { Tick(); Thread.Sleep(50); } }) { IsBackground = true }.Start();
-        {
-            Console.WriteLine("Started; commands: action <name>, input <action>, property <name>, play <file>, quit");
-            string line;
-            while ((line = Console.ReadLine()) != null) {
-                string[] parts = line.Trim().Split(new[] { ' ' }, 2);
-                string argument = parts.Length > 1 ? parts[1].Trim() : "";
-                try {
-                    switch (parts[0]) {
-                        case "quit": Stop(); return 0;
-                        case "action": Console.WriteLine(manager.TriggerAction(argument) ? "ok" : "unknown action"); break;
-                        case "input": manager.TriggerInput("host", argument); Console.WriteLine("ok"); break;
-                        case "property": Console.WriteLine(manager.GetPropertyValue(argument) ?? "(null)"); break;
-                        case "play": Play(argument); Console.WriteLine(frames.Count + " frames"); break;
-                        case "": break;
-                        default: Console.WriteLine("unknown command"); break;
-                    }
-                } catch (Exception x) { Console.WriteLine(x.Message); }
-            }
-            // Without input the host runs on until Ctrl+C or a signal.
-            Thread.Sleep(Timeout.Infinite);
+        Console.WriteLine("Started; commands: action <name>, input <action>, property <name>, play <file>, quit");
+        string line;
+        while ((line = Console.ReadLine()) != null) {
+            string[] parts = line.Trim().Split(new[] { ' ' }, 2);
+            string argument = parts.Length > 1 ? parts[1].Trim() : "";
+            try {
+                switch (parts[0]) {
+                    case "quit": Stop(); return 0;
+                    case "action": Console.WriteLine(manager.TriggerAction(argument) ? "ok" : "unknown action"); break;
+                    case "input": manager.TriggerInput("host", argument); Console.WriteLine("ok"); break;
+                    case "property": Console.WriteLine(manager.GetPropertyValue(argument) ?? "(null)"); break;
+                    case "play": Play(argument); Console.WriteLine(frames.Count + " frames"); break;
+                    case "": break;
+                    default: Console.WriteLine("unknown command"); break;
+                }
+            } catch (Exception x) { Console.WriteLine(x.Message); }
         }
+        // Without input the host runs on until Ctrl+C or a signal.
+        Thread.Sleep(Timeout.Infinite);
         return 0;
     }
 
