@@ -35,11 +35,10 @@ namespace DalvaTra.Tests {
         [InlineData("{\"version\":\"0.2.0\",\"build\":1.5}")]
         [InlineData("{\"version\":\"0.2.0\",\"build\":0}")]
         [InlineData(null)]
+        [InlineData("oversized")]
         public void AFailedCheckIsUnavailable(string release) {
+            if (release == "oversized") release = "{\"version\":\"0.2.0\",\"pad\":\"" + new string(' ', 32768) + "\"}";
             var notice = new UpdateNotice("0.1.0", 1, () => release);
-            notice.Check();
-            Assert.Equal("unavailable", Status(notice));
-            notice = new UpdateNotice("0.1.0", 1, () => "{\"version\":\"0.2.0\",\"pad\":\"" + new string(' ', 32768) + "\"}");
             notice.Check();
             Assert.Equal("unavailable", Status(notice));
         }
