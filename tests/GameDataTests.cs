@@ -35,7 +35,7 @@ namespace DalvaTra.Tests {
             return Step(lap, 0.01, 90, null);
         }
         /// <summary>A frame in the current lap.</summary>
-        public JObject At(double pct, double time) { return Step(lap, pct, time, null); }
+        public JObject At(double pct, double time, Action<Dictionary<string, object>, StatusDataBase> tweak = null) { return Step(lap, pct, time, tweak); }
         public void Refuel(double litres) { fuel += litres; }
         JObject Step(int number, double pct, double time, Action<Dictionary<string, object>, StatusDataBase> tweak) {
             double current = pct * time;
@@ -219,7 +219,7 @@ namespace DalvaTra.Tests {
             Assert.Equal("a|b|Other", Engine.TimingReferenceKey("a|b|Other"));
             var trace = new JArray(Enumerable.Range(0, 2001).Select(i => (object)(i * 100.0 / 2000)));
             var drive = new Drive();
-            drive.Engine.Historical = JObject.Parse("{'car1|7|Qualy':{time:100,valid:true,traceVersion:2},'car1|7|Race':{time:101,valid:true,traceVersion:2},'car1|8':{time:50,valid:true,traceVersion:2},'car1|7|Practice':{time:99,valid:false,traceVersion:2}}");
+            drive.Engine.Historical = JObject.Parse("{'car1|7|Qualy':{time:100,valid:true,traceVersion:2,sectors:[30,30,40]},'car1|7|Race':{time:101,valid:true,traceVersion:2},'car1|8':{time:50,valid:true,traceVersion:2},'car1|7|Practice':{time:99,valid:false,traceVersion:2}}");
             drive.Engine.Historical["car1|7|Qualy"]["trace"] = trace;
             drive.Engine.Historical["car1|7|Race"]["trace"] = trace;
             var state = drive.At(0.01, 98);
@@ -228,6 +228,8 @@ namespace DalvaTra.Tests {
             foreach (var pct in new[] { 0.1, 0.2, 0.3, 0.4, 0.5 }) state = drive.At(pct, 98);
             Assert.Equal(-1, (double)state["delta"], 6);
             Assert.Equal(99, (double)state["estimated"], 6);
+            state = drive.At(0.6, 98, (tel, data) => data.Opponents[0].CurrentLapSectorTimes = new SectorSplits { Splits = new List<TimeSpan?> { TimeSpan.FromSeconds(29), TimeSpan.FromSeconds(31), null } });
+            Assert.Equal(new[] { "green", "yellow", "none" }, state["sectorPhases"].Values<string>());
         }
     }
 

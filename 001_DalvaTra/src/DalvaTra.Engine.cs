@@ -600,7 +600,7 @@ namespace DalvaTra {
       var referenceSectors = bestItem == null ? null : bestItem["sectors"] as JArray;
       var classSectors = f["classSectors"] as JArray;
       var measuredInvalid = historicalBest && !lapDisturbed && !inPit &&
-        (trackLeft || !nearCompleted || !invalidSeen);
+        (trackLeft || !nearCompleted || invalidSeen);
       var phases = new JArray();
       var sectorCount = f["sectorCount"] != null
         ? (int)Values.Num(f["sectorCount"], 0)
