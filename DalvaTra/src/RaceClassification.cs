@@ -11,16 +11,16 @@ namespace DalvaTra {
         private readonly Dictionary<string, JObject> byResult = new Dictionary<string, JObject>();
         private readonly RaceProgress race = new RaceProgress();
         public void Clear() { byResult.Clear(); race.Clear(); }
-        static object Raw(object c, string d) { return Telemetry.Get(c, d); }
-        static double? Num(object c) { return Values.N(Values.T(c)); }
-        static string Text(object c) { return Convert.ToString(c, CultureInfo.InvariantCulture) ?? ""; }
-        static List<object> Rows(object c) { var d = c as IEnumerable; return d != null ? d.Cast<object>().ToList() : new List<object>(); }
-        static object At(object c, int d) { var e = c as IList; return e != null && d >= 0 && d < e.Count ? e[d] : null; }
+        static object Raw(object value, string name) { return Telemetry.Get(value, name); }
+        static double? Num(object value) { return Values.N(Values.T(value)); }
+        static string Text(object value) { return Convert.ToString(value, CultureInfo.InvariantCulture) ?? ""; }
+        static List<object> Rows(object value) { var rows = value as IEnumerable; return rows != null ? rows.Cast<object>().ToList() : new List<object>(); }
+        static object At(object value, int index) { var list = value as IList; return list != null && index >= 0 && index < list.Count ? list[index] : null; }
         /// <summary>
         /// The car index is preferred, so a car keeps the same key across updates. A null or
         /// negative index falls back to resultKey.
         /// </summary>
-        static string EntryKey(JObject c) { var d = Values.N(c["carIndex"]); return d >= 0 ? "car:" + Values.S(c["carIndex"]) : Values.S(c["resultKey"]); }
+        static string EntryKey(JObject row) { var index = Values.N(row["carIndex"]); return index >= 0 ? "car:" + Values.S(row["carIndex"]) : Values.S(row["resultKey"]); }
         public static double? ScheduledLaps(object session, double? number, object rawTotal) {
             var current = SessionStandings.Session(session, number, "Race");
             var total = Num(Raw(current, "SessionLaps") ?? rawTotal);
@@ -28,28 +28,28 @@ namespace DalvaTra {
             // while 25.5 or 0 gives null.
             return total.HasValue && total.Value >= 1 && total.Value < short.MaxValue && Math.Floor(total.Value) == total.Value ? total : null;
         }
-        public static void Populate(JObject f, JArray allRows, List<object> metadata, object session, Func<string, object> raw, Dictionary<string, int> ranks) {
-            if (Values.S(f["session"]) != "Race") return;
-            var d = SessionStandings.Session(session, Num(raw("SessionNum")), "Race"); var flat = Rows(Raw(d, "ResultsPositions")); var nativePos = raw("CarIdxClassPosition"); var flags = raw("CarIdxSessionFlags"); var rows = new JArray();
+        public static void Populate(JObject frame, JArray allRows, List<object> metadata, object session, Func<string, object> raw, Dictionary<string, int> ranks) {
+            if (Values.S(frame["session"]) != "Race") return;
+            var raceSession = SessionStandings.Session(session, Num(raw("SessionNum")), "Race"); var flat = Rows(Raw(raceSession, "ResultsPositions")); var nativePos = raw("CarIdxClassPosition"); var flags = raw("CarIdxSessionFlags"); var rows = new JArray();
             var laps = raw("CarIdxLap"); var done = raw("CarIdxLapCompleted"); var pct = raw("CarIdxLapDistPct"); var surface = raw("CarIdxTrackSurface");
-            f["raceState"] = Values.T(Num(raw("SessionState"))); var player = (int)Values.Num(f["playerCarIndex"], -1);
+            frame["raceState"] = Values.T(Num(raw("SessionState"))); var player = (int)Values.Num(frame["playerCarIndex"], -1);
             var finished = Num(raw("SessionState")) >= 6;
             // A null, negative or pace-car CarIdx is skipped, as are spectators. Duplicate CarIdx
             // entries keep the first one.
-            foreach (var entries in metadata.Where(m => { var i = Num(Raw(m, "CarIdx")); return i >= 0 && Num(Raw(m, "CarIsPaceCar")) != 1 && Num(Raw(m, "IsSpectator")) != 1; }).GroupBy(m => Num(Raw(m, "CarIdx"))).Select(g => g.First())) {
-                var idx = (int)Num(Raw(entries, "CarIdx")); var cls = Text(Raw(entries, "CarClassID")); var name = Text(Raw(entries, "UserName")); var key = SessionStandings.Key(entries, name);
+            foreach (var entry in metadata.Where(m => { var i = Num(Raw(m, "CarIdx")); return i >= 0 && Num(Raw(m, "CarIsPaceCar")) != 1 && Num(Raw(m, "IsSpectator")) != 1; }).GroupBy(m => Num(Raw(m, "CarIdx"))).Select(g => g.First())) {
+                var idx = (int)Num(Raw(entry, "CarIdx")); var cls = Text(Raw(entry, "CarClassID")); var name = Text(Raw(entry, "UserName")); var key = SessionStandings.Key(entry, name);
                 var matchedRow = allRows.OfType<JObject>().FirstOrDefault(r => Values.S(r["resultKey"]) == key);
                 // The clone keeps allRows unchanged.
                 var row = matchedRow == null ? new JObject() : (JObject)matchedRow.DeepClone();
                 var result = flat.FirstOrDefault(p => Num(Raw(p, "CarIdx")) == idx);
                 if (matchedRow == null) {
-                    var lic = Text(Raw(entries, "LicString"));
-                    row["id"] = name; SessionStandings.Name(row, name); row["resultKey"] = key; row["classId"] = cls; row["category"] = Text(Raw(entries, "CarClassShortName"));
-                    row["rank"] = ranks.TryGetValue(cls, out var rank) ? rank : 0; row["number"] = Text(Raw(entries, "CarNumber")); row["country"] = Nationalities.FromDriver(entries);
-                    row["brand"] = Telemetry.Brand(Text(Raw(entries, "CarScreenName")) + " " + Text(Raw(entries, "CarPath")));
+                    var lic = Text(Raw(entry, "LicString"));
+                    row["id"] = name; SessionStandings.Name(row, name); row["resultKey"] = key; row["classId"] = cls; row["category"] = Text(Raw(entry, "CarClassShortName"));
+                    row["rank"] = ranks.TryGetValue(cls, out var rank) ? rank : 0; row["number"] = Text(Raw(entry, "CarNumber")); row["country"] = Nationalities.FromDriver(entry);
+                    row["brand"] = Telemetry.Brand(Text(Raw(entry, "CarScreenName")) + " " + Text(Raw(entry, "CarPath")));
                     // Rating is IRating in thousands, so 2450 gives 2.45. A value of zero or below
                     // gives null.
-                    row["licence"] = lic.Length > 0 ? lic.Substring(0, 1).ToUpperInvariant() : ""; row["rating"] = Values.T(Num(Raw(entries, "IRating")) > 0 ? Num(Raw(entries, "IRating")) / 1000 : null);
+                    row["licence"] = lic.Length > 0 ? lic.Substring(0, 1).ToUpperInvariant() : ""; row["rating"] = Values.T(Num(Raw(entry, "IRating")) > 0 ? Num(Raw(entry, "IRating")) / 1000 : null);
                     row["connected"] = false; row["flags"] = new JArray(); row["gap"] = JValue.CreateNull();
                 }
                 var nativeSpot = Num(Raw(result, "ClassPosition")); var rawNative = Num(At(nativePos, idx));
@@ -71,14 +71,14 @@ namespace DalvaTra {
             }
             // Without driver metadata, fall back to the parsed result rows.
             if (metadata.Count == 0) foreach (var source in allRows.OfType<JObject>()) rows.Add(source.DeepClone());
-            f["raceDrivers"] = rows;
+            frame["raceDrivers"] = rows;
         }
-        public void Apply(JObject f) {
-            if (Values.S(f["session"]) != "Race" || Values.B(f["replay"])) return;
-            f["raceOrderManaged"] = true;
-            f["raceOrderLive"] = false;
-            bool grid = Values.B(f["gridActive"]);
-            var source = (f[grid ? "standingsDrivers" : "raceDrivers"] as JArray ?? new JArray()).OfType<JObject>();
+        public void Apply(JObject frame) {
+            if (Values.S(frame["session"]) != "Race" || Values.B(frame["replay"])) return;
+            frame["raceOrderManaged"] = true;
+            frame["raceOrderLive"] = false;
+            bool grid = Values.B(frame["gridActive"]);
+            var source = (frame[grid ? "standingsDrivers" : "raceDrivers"] as JArray ?? new JArray()).OfType<JObject>();
             // Reset every cached car first. Cars missing from this update stay cached but show as
             // disconnected, with no gap or lap percentage.
             foreach (var d in byResult.Values) { d["connected"] = false; d["gap"] = JValue.CreateNull(); d["racePct"] = JValue.CreateNull(); }
@@ -87,7 +87,7 @@ namespace DalvaTra {
                 var next = (JObject)d.DeepClone();
                 bool retired = cached != null && Values.B(cached["raceFinished"]);
                 if (grid) {
-                    var native = (f["raceDrivers"] as JArray ?? new JArray()).OfType<JObject>().FirstOrDefault(x => EntryKey(x) == key);
+                    var native = (frame["raceDrivers"] as JArray ?? new JArray()).OfType<JObject>().FirstOrDefault(x => EntryKey(x) == key);
                     // Grid rows lack live lap data, so it is copied from the matching race row.
                     if (native != null) foreach (var name in new[]{"raceLap","raceCompleted","racePct","raceSurface"}) next[name] = native[name] == null ? JValue.CreateNull() : native[name].DeepClone();
                 }
@@ -105,27 +105,27 @@ namespace DalvaTra {
                 byResult[key] = next;
             }
             if (byResult.Count == 0) return;
-            int playerIndex = (int)Values.Num(f["playerCarIndex"], -1); string selectedKey = Values.S(f["playerResultKey"]);
+            int playerIndex = (int)Values.Num(frame["playerCarIndex"], -1); string selectedKey = Values.S(frame["playerResultKey"]);
             // The car index decides when known. Otherwise the selected result key decides, and
             // with neither set no row is self.
             foreach (var d in byResult.Values) d["self"] = playerIndex >= 0 ? Values.N(d["carIndex"]) == playerIndex : selectedKey.Length > 0 && Values.S(d["resultKey"]) == selectedKey;
-            race.Apply(f, byResult.Values);
+            race.Apply(frame, byResult.Values);
             // During the grid, lapDiff is zeroed and the player, class and position outputs are
             // left untouched.
-            if (grid) { foreach (var d in (f["drivers"] as JArray ?? new JArray()).OfType<JObject>()) d["lapDiff"] = 0; return; }
+            if (grid) { foreach (var d in (frame["drivers"] as JArray ?? new JArray()).OfType<JObject>()) d["lapDiff"] = 0; return; }
             var own = byResult.Values.FirstOrDefault(p => Values.B(p["self"]));
-            if (own != null) { f["playerClass"] = own["classId"].DeepClone(); f["position"] = own["pos"] == null ? JValue.CreateNull() : own["pos"].DeepClone(); }
-            string playerClass = Values.S(f["playerClass"]);
+            if (own != null) { frame["playerClass"] = own["classId"].DeepClone(); frame["position"] = own["pos"] == null ? JValue.CreateNull() : own["pos"].DeepClone(); }
+            string playerClass = Values.S(frame["playerClass"]);
             // Disconnected cached cars are still counted.
-            f["classCount"] = byResult.Values.Count(p => Values.S(p["classId"]) == playerClass);
+            frame["classCount"] = byResult.Values.Count(p => Values.S(p["classId"]) == playerClass);
             // Empty class ids are ignored, so multiclass needs two distinct non-empty ids.
-            f["multiclass"] = byResult.Values.Select(p => Values.S(p["classId"])).Where(s => s.Length > 0).Distinct().Count() > 1;
-            f["standingsDrivers"] = new JArray(byResult.Values.Select(d => (JToken)d.DeepClone()));
-            foreach (var d in (f["drivers"] as JArray ?? new JArray()).OfType<JObject>()) {
+            frame["multiclass"] = byResult.Values.Select(p => Values.S(p["classId"])).Where(s => s.Length > 0).Distinct().Count() > 1;
+            frame["standingsDrivers"] = new JArray(byResult.Values.Select(d => d.DeepClone()));
+            foreach (var d in (frame["drivers"] as JArray ?? new JArray()).OfType<JObject>()) {
                 var r = byResult.TryGetValue(EntryKey(d), out var item) ? item : null;
                 if (r != null) foreach (var name in new[] { "pos", "lapDiff", "raceProgress" }) d[name] = r[name] == null ? JValue.CreateNull() : r[name].DeepClone();
             }
-            foreach (var d in (f["irEntrants"] as JArray ?? new JArray()).OfType<JObject>()) {
+            foreach (var d in (frame["irEntrants"] as JArray ?? new JArray()).OfType<JObject>()) {
                 var r = byResult.Values.FirstOrDefault(x => Values.N(x["carIndex"]) == Values.N(d["index"]));
                 if (r != null && r["pos"] != null) d["position"] = r["pos"].DeepClone();
             }
