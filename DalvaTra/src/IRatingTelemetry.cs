@@ -2,8 +2,8 @@
  * Decides whether the player is in an official, rated race and, if so, lists every rival in the
  * player's class. Populate reads weekend and driver info from the session object, the per-car
  * metadata rows, and live per-car arrays fetched by name through raw. It then writes its results
- * into session0. Live array values take priority, and final race results from SessionStandings
- * fill the gaps. session0 must already hold session, replay and sessionKey.
+ * into frame. Live array values take priority, and final race results from SessionStandings
+ * fill the gaps. frame must already hold session, replay and sessionKey.
  */
 using System;
 using System.Collections.Generic;
@@ -31,7 +31,7 @@ namespace DalvaTra
             return items == null || index < 0 || index >= items.Count ? null : items[index];
         }
 
-        public static void Populate(JObject session0, object session,
+        public static void Populate(JObject frame, object session,
             List<object> metadata, Func<string, object> raw)
         {
             var sessionInfo = Telemetry.Get(session, "Dictionnary") ?? session;
@@ -49,30 +49,30 @@ namespace DalvaTra
             if (sim.Length > 0 && !sim.Equals("full", StringComparison.OrdinalIgnoreCase)) official = false;
             // Truncated to int, and -1 when neither the driver info nor the raw PlayerCarIdx gives
             // a number.
-            var ci = (int)(Number(Telemetry.Get(driverInfo, "DriverCarIdx")) ?? Number(raw("PlayerCarIdx")) ?? -1);
-            var player = metadata.FirstOrDefault(m => Number(Telemetry.Get(m, "CarIdx")) == ci);
+            var playerIndex = (int)(Number(Telemetry.Get(driverInfo, "DriverCarIdx")) ?? Number(raw("PlayerCarIdx")) ?? -1);
+            var player = metadata.FirstOrDefault(m => Number(Telemetry.Get(m, "CarIdx")) == playerIndex);
             var carClassId = Convert.ToString(Telemetry.Get(player, "CarClassID"), CultureInfo.InvariantCulture) ?? "";
             // A missing player row, a spectator, a pace car or an AI driver never counts as
             // official.
             if (player == null || Number(Telemetry.Get(player, "IsSpectator")) == 1
                 || Number(Telemetry.Get(player, "CarIsPaceCar")) == 1
                 || Number(Telemetry.Get(player, "CarIsAI")) == 1) official = false;
-            var num = Number(raw("SessionNum"));
-            session0["officialRace"] = official && Values.S(session0["session"]) == "Race" && !Values.B(session0["replay"]);
-            session0["irPlayerCarIndex"] = ci;
-            session0["irSessionState"] = Values.T(Number(raw("SessionState")));
+            var sessionNumber = Number(raw("SessionNum"));
+            frame["officialRace"] = official && Values.S(frame["session"]) == "Race" && !Values.B(frame["replay"]);
+            frame["irPlayerCarIndex"] = playerIndex;
+            frame["irSessionState"] = Values.T(Number(raw("SessionState")));
             // Example: sessionKey A, sub-session 123, session number 2, class 4 and car 7 give
             // A|123|2|4|7.
-            session0["irSessionKey"] = Values.S(session0["sessionKey"]) + "|" +
+            frame["irSessionKey"] = Values.S(frame["sessionKey"]) + "|" +
                 Convert.ToString(Telemetry.Get(weekend, "SubSessionID"), CultureInfo.InvariantCulture) + "|" +
-                Convert.ToString(num, CultureInfo.InvariantCulture) + "|" + carClassId + "|" + ci;
-            session0["irTeamRace"] = Number(Telemetry.Get(weekend, "TeamRacing")) == 1;
+                Convert.ToString(sessionNumber, CultureInfo.InvariantCulture) + "|" + carClassId + "|" + playerIndex;
+            frame["irTeamRace"] = Number(Telemetry.Get(weekend, "TeamRacing")) == 1;
             var entrants = new JArray();
             // Attached before the early return, so consumers always see an array, which is empty
             // when the race does not qualify.
-            session0["irEntrants"] = entrants;
-            if (!Values.B(session0["officialRace"]) || num == null || carClassId.Length == 0) return;
-            var standings = SessionStandings.Session(session, num, "Race");
+            frame["irEntrants"] = entrants;
+            if (!Values.B(frame["officialRace"]) || sessionNumber == null || carClassId.Length == 0) return;
+            var standings = SessionStandings.Session(session, sessionNumber, "Race");
             var results = Telemetry.Get(standings, "ResultsPositions") as System.Collections.IEnumerable;
             var resultsList = results == null ? new List<object>() : results.Cast<object>().ToList();
             var classPos = raw("CarIdxClassPosition");
@@ -82,17 +82,17 @@ namespace DalvaTra
             var flags = raw("CarIdxSessionFlags");
             // Takes bit 0 of the player's per-car flags, else of SessionFlags, else 0; for example
             // 5 & 1 gives true.
-            session0["irPlayerFinished"] = ((int)(Number(Item(flags, ci))
+            frame["irPlayerFinished"] = ((int)(Number(Item(flags, playerIndex))
                 ?? Number(raw("SessionFlags")) ?? 0) & 1) != 0;
             var seen = new HashSet<int>();
-            foreach (var h in metadata)
+            foreach (var driver in metadata)
             {
-                var carIdx = (int)(Number(Telemetry.Get(h, "CarIdx")) ?? -1);
-                if (carIdx < 0 || Convert.ToString(Telemetry.Get(h, "CarClassID"), CultureInfo.InvariantCulture) != carClassId) continue;
+                var carIdx = (int)(Number(Telemetry.Get(driver, "CarIdx")) ?? -1);
+                if (carIdx < 0 || Convert.ToString(Telemetry.Get(driver, "CarClassID"), CultureInfo.InvariantCulture) != carClassId) continue;
                 // Keeps only cars in the player's class that are not the pace car, a spectator or
                 // AI, and seen lists each car index once.
-                if (Number(Telemetry.Get(h, "CarIsPaceCar")) == 1 || Number(Telemetry.Get(h, "IsSpectator")) == 1
-                    || Number(Telemetry.Get(h, "CarIsAI")) == 1 || !seen.Add(carIdx)) continue;
+                if (Number(Telemetry.Get(driver, "CarIsPaceCar")) == 1 || Number(Telemetry.Get(driver, "IsSpectator")) == 1
+                    || Number(Telemetry.Get(driver, "CarIsAI")) == 1 || !seen.Add(carIdx)) continue;
                 var ranked = resultsList.FirstOrDefault(r => Number(Telemetry.Get(r, "CarIdx")) == carIdx);
                 var liveClass = Number(Item(classPos, carIdx));
                 var liveLaps = Number(Item(completed, carIdx));
@@ -116,7 +116,7 @@ namespace DalvaTra
                 var started = liveLaps > 0 || liveLap >= 1 || finalLaps > 0
                     || Number(Telemetry.Get(ranked, "LapsDriven")) > 0;
                 entrants.Add(new JObject(
-                    new JProperty("index", carIdx), new JProperty("rating", Number(Telemetry.Get(h, "IRating"))),
+                    new JProperty("index", carIdx), new JProperty("rating", Number(Telemetry.Get(driver, "IRating"))),
                     new JProperty("position", liveClass > 0 ? liveClass : null), new JProperty("progress", progress),
                     new JProperty("progressFromResult", progressFromResult), new JProperty("started", started)));
             }
