@@ -49,22 +49,22 @@ namespace DalvaTra {
     }
 
     public void Clear() { entrants.Clear(); key = ""; gain = null; final = false; status = "pending"; nextUpdate = lastSessionTime = double.NegativeInfinity; projectedPosition = null; }
-    void Set(JObject o) { o["irGain"] = Values.T(gain); o["irStatus"] = status; o["irEstimated"] = gain.HasValue; o["irFieldSize"] = entrants.Count; o["irProjectedPosition"] = gain.HasValue ? Values.T(projectedPosition) : JValue.CreateNull(); }
-    public void Apply(JObject o, double now) {
-      string session = Values.S(o["irSessionKey"]);
-      double sessionTime = Values.Num(o["sessionTime"], lastSessionTime);
+    void Set(JObject frame) { frame["irGain"] = Values.T(gain); frame["irStatus"] = status; frame["irEstimated"] = gain.HasValue; frame["irFieldSize"] = entrants.Count; frame["irProjectedPosition"] = gain.HasValue ? Values.T(projectedPosition) : JValue.CreateNull(); }
+    public void Apply(JObject frame, double now) {
+      string session = Values.S(frame["irSessionKey"]);
+      double sessionTime = Values.Num(frame["sessionTime"], lastSessionTime);
       // A new session key or the clock stepping back more than 2 s starts a fresh estimate.
       if (session != key || sessionTime < lastSessionTime - 2) { Clear(); key = session; }
       lastSessionTime = sessionTime;
       // Leaving race conditions also clears the final flag, so a frozen result does not carry
       // over.
-      if (Values.S(o["session"]) != "Race" || !Values.B(o["officialRace"]) || Values.B(o["replay"])) { gain = null; final = false; nextUpdate = double.NegativeInfinity; status = "not-official-race"; Set(o); return; }
-      if (Values.B(o["irTeamRace"])) { gain = null; status = "team-rating-unavailable"; Set(o); return; }
-      int player = (int) Values.Num(o["irPlayerCarIndex"], -1), sessionState = (int) Values.Num(o["irSessionState"], 0);
-      if (key.Length == 0 || player < 0) { gain = null; status = "missing-session"; Set(o); return; }
+      if (Values.S(frame["session"]) != "Race" || !Values.B(frame["officialRace"]) || Values.B(frame["replay"])) { gain = null; final = false; nextUpdate = double.NegativeInfinity; status = "not-official-race"; Set(frame); return; }
+      if (Values.B(frame["irTeamRace"])) { gain = null; status = "team-rating-unavailable"; Set(frame); return; }
+      int player = (int) Values.Num(frame["irPlayerCarIndex"], -1), sessionState = (int) Values.Num(frame["irSessionState"], 0);
+      if (key.Length == 0 || player < 0) { gain = null; status = "missing-session"; Set(frame); return; }
       // Once final, the finishing estimate is frozen for the session.
-      if (final) { Set(o); return; }
-      foreach (JObject entrant in (o["irEntrants"] as JArray ?? new JArray()).OfType<JObject>()) {
+      if (final) { Set(frame); return; }
+      foreach (JObject entrant in (frame["irEntrants"] as JArray ?? new JArray()).OfType<JObject>()) {
         int carIndex = (int) Values.Num(entrant["index"], -1);
         if (carIndex < 0) continue;
         Entrant item;
@@ -79,33 +79,33 @@ namespace DalvaTra {
         // Started stays set once seen.
         item.Started = item.Started || Values.B(entrant["started"]);
       }
-      if (sessionState < 4) { gain = null; nextUpdate = double.NegativeInfinity; status = "waiting-for-start"; Set(o); return; }
-      if (now < nextUpdate) { Set(o); return; }
+      if (sessionState < 4) { gain = null; nextUpdate = double.NegativeInfinity; status = "waiting-for-start"; Set(frame); return; }
+      if (now < nextUpdate) { Set(frame); return; }
       // Recalculation is limited to one per second of the caller's clock.
       nextUpdate = now + 1.0;
-      Entrant player_entrant;
+      Entrant playerEntrant;
       // Every entrant seen, started or not, needs a rating, since all of them form the field.
-      if (!entrants.TryGetValue(player, out player_entrant) || entrants.Count < 2 || entrants.Values.Any(e => e.IRating == null)) { gain = null; status = "missing-field"; Set(o); return; }
-      if (!player_entrant.Started) { gain = null; status = "waiting-for-start"; Set(o); return; }
+      if (!entrants.TryGetValue(player, out playerEntrant) || entrants.Count < 2 || entrants.Values.Any(e => e.IRating == null)) { gain = null; status = "missing-field"; Set(frame); return; }
+      if (!playerEntrant.Started) { gain = null; status = "waiting-for-start"; Set(frame); return; }
       int? resultPosition;
       List<Entrant> started = entrants.Values.Where(e => e.Started).ToList();
-      bool finished = Values.B(o["irPlayerFinished"]) || sessionState >= 6;
-      if (finished) { if (!player_entrant.Position.HasValue) { gain = null; status = "missing-position"; Set(o); return; } resultPosition = player_entrant.Position; }
+      bool finished = Values.B(frame["irPlayerFinished"]) || sessionState >= 6;
+      if (finished) { if (!playerEntrant.Position.HasValue) { gain = null; status = "missing-position"; Set(frame); return; } resultPosition = playerEntrant.Position; }
       else {
-        double? livePosition = Values.N(o["position"]);
+        double? livePosition = Values.N(frame["position"]);
         // Live order is preferred; the progress ranking breaks ties by position, then car index.
-        if (Values.B(o["raceOrderLive"]) && livePosition > 0) resultPosition = (int) Values.Num(o["position"], 0);
-        else if (!Values.B(o["raceOrderManaged"]) && started.All(e => e.RaceProgress.HasValue)) resultPosition = started.OrderByDescending(e => e.RaceProgress.Value).ThenBy(e => e.Position ?? int.MaxValue).ThenBy(e => e.Index).ToList().IndexOf(player_entrant) + 1;
-        else if (started.All(e => e.Position.HasValue) && started.Select(e => e.Position.Value).Distinct().Count() == started.Count && !started.Any(e => e.Position.Value > started.Count)) resultPosition = player_entrant.Position;
-        else { gain = null; status = "missing-position"; Set(o); return; }
+        if (Values.B(frame["raceOrderLive"]) && livePosition > 0) resultPosition = (int) Values.Num(frame["position"], 0);
+        else if (!Values.B(frame["raceOrderManaged"]) && started.All(e => e.RaceProgress.HasValue)) resultPosition = started.OrderByDescending(e => e.RaceProgress.Value).ThenBy(e => e.Position ?? int.MaxValue).ThenBy(e => e.Index).ToList().IndexOf(playerEntrant) + 1;
+        else if (started.All(e => e.Position.HasValue) && started.Select(e => e.Position.Value).Distinct().Count() == started.Count && !started.Any(e => e.Position.Value > started.Count)) resultPosition = playerEntrant.Position;
+        else { gain = null; status = "missing-position"; Set(frame); return; }
       }
       // Ordering by car index keeps the player's array slot matching the ratings passed in.
       List<Entrant> all = entrants.Values.OrderBy(e => e.Index).ToList();
-      gain = Calculate(all.Select(e => e.IRating.Value).ToArray(), all.IndexOf(player_entrant), resultPosition.Value, started.Count);
+      gain = Calculate(all.Select(e => e.IRating.Value).ToArray(), all.IndexOf(playerEntrant), resultPosition.Value, started.Count);
       final = finished && gain.HasValue;
       status = gain.HasValue ? (final ? "finished-estimate" : "live-estimate") : "missing-position";
       projectedPosition = resultPosition;
-      Set(o);
+      Set(frame);
     }
   }
 }
