@@ -67,24 +67,24 @@ namespace DalvaTra
             }
         }
 
-        private static double? Num(object e)
+        private static double? Num(object value)
         {
-            if (e is TimeSpan)
+            if (value is TimeSpan)
             {
-                double s = ((TimeSpan)e).TotalSeconds;
+                double s = ((TimeSpan)value).TotalSeconds;
                 // Only durations strictly between zero and one day count. Zero, negative or longer
                 // spans become null; 1:30.5 becomes 90.5.
                 return s > 0 && s < 86400 ? s : (double?)null;
             }
 
-            return Values.N(Values.T(e));
+            return Values.N(Values.T(value));
         }
 
-        private static object Tel(Func<string, object> e, string f)
+        private static object Tel(Func<string, object> get, string path)
         {
             try
             {
-                return e("DataCorePlugin.GameRawData.Telemetry." + f);
+                return get("DataCorePlugin.GameRawData.Telemetry." + path);
             }
             catch
             {
@@ -92,11 +92,11 @@ namespace DalvaTra
             }
         }
 
-        private static object Ses(Func<string, object> e, string f)
+        private static object Ses(Func<string, object> get, string path)
         {
             try
             {
-                return e("DataCorePlugin.GameRawData.SessionData." + f);
+                return get("DataCorePlugin.GameRawData.SessionData." + path);
             }
             catch
             {
@@ -104,11 +104,11 @@ namespace DalvaTra
             }
         }
 
-        private static bool Flag(object e)
+        private static bool Flag(object value)
         {
             // A bool is taken as is, and a number is true when it is non-zero. Null and
             // non-numeric values are false.
-            return e == null ? false : e is bool ? (bool)e : Num(e).HasValue && (Num(e) ?? 0.0) != 0;
+            return value == null ? false : value is bool ? (bool)value : Num(value).HasValue && (Num(value) ?? 0.0) != 0;
         }
 
         // One-way label for the car identity.
@@ -161,13 +161,13 @@ namespace DalvaTra
             return result;
         }
 
-        private static string Name(string e)
+        private static string Name(string name)
         {
-            e = (e ?? "").ToLowerInvariant();
+            name = (name ?? "").ToLowerInvariant();
             // The order of the checks matters. "race" wins over everything, "lone" plus "qual" is
             // checked before plain "qual", and only the exact "tt" counts as a trial. Null, empty
             // or unknown names become Practice.
-            return e.Contains("race") ? "Race" : e.Contains("lone") && e.Contains("qual") ? "Solo Qualy" : e.Contains("qual") ? "Qualy" : e.Contains("trial") || e == "tt" ? "TT" : e.Contains("test") ? "Test" : "Practice";
+            return name.Contains("race") ? "Race" : name.Contains("lone") && name.Contains("qual") ? "Solo Qualy" : name.Contains("qual") ? "Qualy" : name.Contains("trial") || name == "tt" ? "TT" : name.Contains("test") ? "Test" : "Practice";
         }
 
         // Hosted cars can expose an opaque screen name. The stable local catalog
@@ -267,11 +267,11 @@ namespace DalvaTra
                 (number.HasValue ? number.Value.ToString(CultureInfo.InvariantCulture) : "");
         }
 
-        private static object At(object e, int f)
+        private static object At(object value, int index)
         {
-            IList list = e as IList;
+            IList list = value as IList;
             // A negative index, such as −1 for an unmatched car, or a non-list value returns null.
-            return list == null || f < 0 || f >= list.Count ? null : list[f];
+            return list == null || index < 0 || index >= list.Count ? null : list[index];
         }
 
         public static JObject Read(GameData game, Func<string, object> get)
@@ -288,12 +288,12 @@ namespace DalvaTra
                 return new JObject(new JProperty("connection", "lost"));
             }
 
-            StatusDataBase e = game.NewData;
-            String session = Name(e.SessionTypeName);
-            List<Opponent> competitors = (e.Opponents ?? new List<Opponent>()).Where(o => o != null).ToList();
+            StatusDataBase data = game.NewData;
+            String session = Name(data.SessionTypeName);
+            List<Opponent> competitors = (data.Opponents ?? new List<Opponent>()).Where(o => o != null).ToList();
             List<Opponent> connected = competitors.Where(o => o.IsConnected).ToList();
             Opponent reference = competitors.FirstOrDefault(o => o.IsPlayer);
-            object raw = e.GetRawDataObject();
+            object raw = data.GetRawDataObject();
 
             // The raw object may nest the telemetry under "Telemetry" or expose it
             // flat. Normalize once here so every telemetry lookup reads the raw
@@ -313,7 +313,7 @@ namespace DalvaTra
                 // first, and only a null result goes to SimHub. Other paths go straight to SimHub.
                 get = path => path.StartsWith("DataCorePlugin.GameRawData.Telemetry.") ? Get(rawTelemetry, path.Substring("DataCorePlugin.GameRawData.Telemetry.".Length)) ?? baseGet(path) : baseGet(path);
             }
-            object eventSession = TrackSectors.Session(get, Get(e.GetRawDataObject(), "SessionData"));
+            object eventSession = TrackSectors.Session(get, Get(data.GetRawDataObject(), "SessionData"));
             JArray boundaries = TrackSectors.Read(get, eventSession);
 
             object standings = SessionStandings.Session(eventSession, Num(Tel(get, "SessionNum")), session);
@@ -344,11 +344,11 @@ namespace DalvaTra
             }
             string playerClass = player != null ? Convert.ToString(Get(player, "CarClassID"), CultureInfo.InvariantCulture) : reference == null ? "" : reference.CarClassID;
             List<Opponent> rivals = connected.Where(o => o.CarClassID == playerClass).ToList();
-            string carIdentity = e.CarId ?? e.CarModel ?? "";
-            string referenceKey = carIdentity + "|" + (e.TrackIdWithConfig ?? e.TrackNameWithConfig ?? e.TrackName);
+            string carIdentity = data.CarId ?? data.CarModel ?? "";
+            string referenceKey = carIdentity + "|" + (data.TrackIdWithConfig ?? data.TrackNameWithConfig ?? data.TrackName);
             // The sector count comes from the track boundaries, then SimHub, then the reference
             // car's current lap. It is clamped to 0–256.
-            int sectorCount = (int)(boundaries.Count > 0 ? boundaries.Count : e.SectorsCount ?? 0);
+            int sectorCount = (int)(boundaries.Count > 0 ? boundaries.Count : data.SectorsCount ?? 0);
             if (sectorCount < 1 && reference != null && reference.CurrentLapSectorTimes != null)
             {
                 sectorCount = reference.CurrentLapSectorTimes.SectorsCount;
@@ -371,14 +371,14 @@ namespace DalvaTra
 
             // Negative means ahead and positive behind.
             Dictionary<string, double> gapToReference = new Dictionary<string, double>();
-            foreach (Opponent ahead in e.OpponentsAheadOnTrack ?? new List<Opponent>()) {
+            foreach (Opponent ahead in data.OpponentsAheadOnTrack ?? new List<Opponent>()) {
                 if (ahead.RelativeGapToPlayer.HasValue)
                 {
                     gapToReference[ahead.Id] = -Math.Abs(ahead.RelativeGapToPlayer.Value);
                 }
             }
 
-            foreach (Opponent behind in e.OpponentsBehindOnTrack ?? new List<Opponent>()) {
+            foreach (Opponent behind in data.OpponentsBehindOnTrack ?? new List<Opponent>()) {
                 if (!behind.RelativeGapToPlayer.HasValue) {
                     continue;
                 }
@@ -403,7 +403,7 @@ namespace DalvaTra
                 object driver = driverByOpponent[o];
                 // −1 when no driver matched, which makes the flag lookup below return null and the
                 // flag 0.
-                int satelliteCarIndex = (int)(Num(Get(driver, "CarIdx")) ?? -1);
+                int carIndex = (int)(Num(Get(driver, "CarIdx")) ?? -1);
                 string name = Convert.ToString(Get(driver, "UserName"));
                 if (String.IsNullOrWhiteSpace(name))
                 {
@@ -415,7 +415,7 @@ namespace DalvaTra
 
                 // The BLACK, MEATBALL and FINISHED labels come from fixed bits of this car's entry
                 // in CarIdxSessionFlags.
-                int flag = (int?)Num(At(sessionFlags, satelliteCarIndex)) ?? 0;
+                int flag = (int?)Num(At(sessionFlags, carIndex)) ?? 0;
                 bool pit = o.IsCarInPit || o.IsCarInPitLane;
                 if (pit)
                 {
@@ -454,7 +454,7 @@ namespace DalvaTra
                 SessionStandings.Name(standing, name);
 
                 // Every row keeps its identity; only connected rows go to the live list.
-                standing["carIndex"] = satelliteCarIndex;
+                standing["carIndex"] = carIndex;
                 standing["resultKey"] = SessionStandings.Key(driver, o.Id);
                 standing["connected"] = o.IsConnected;
                 // Completed laps are the current lap minus one, floored at 0: lap 5 gives 4, and a
@@ -471,9 +471,9 @@ namespace DalvaTra
             }
 
             // MAP and EPWR both read dcEnginePower, and MGUK and ERS both read dcMGUKDeployMode.
-            Dictionary<string, string> values = new Dictionary<string, string> { { "TC", "dcTractionControl" }, { "TC2", "dcTractionControl2" }, { "TCSLIP", "dcTractionControlSlip" }, { "ABS", "dcABS" }, { "BB", "dcBrakeBias" }, { "BB-MIG", "dcBrakeBiasMigration" }, { "BMIG", "dcBrakeMigration" }, { "MAP", "dcEnginePower" }, { "MIX", "dcFuelMixture" }, { "SHAPE", "dcThrottleShape" }, { "EPWR", "dcEnginePower" }, { "EBRK", "dcEngineBraking" }, { "TURBO", "dcTurboBoost" }, { "BOOST", "dcBoostLevel" }, { "MGUK", "dcMGUKDeployMode" }, { "ERS", "dcMGUKDeployMode" }, { "SoC", "EnergyERSBatteryPct" }, { "MAP-REGEN", "dcMGUKRegenGain" }, { "ARB", "dcAntiRoll" }, { "FARB", "dcAntiRollFront" }, { "RARB", "dcAntiRollRear" }, { "WJ", "dcWeightJackerRight" }, { "DIFF", "dcDiffPreload" }, { "DIFF ENTRY", "dcDiffEntry" }, { "DIFF MID", "dcDiffMiddle" }, { "DIFF EXIT", "dcDiffExit" }, { "OIL P", "OilPress" }, { "OIL T", "OilTemp" } };
+            Dictionary<string, string> panelSources = new Dictionary<string, string> { { "TC", "dcTractionControl" }, { "TC2", "dcTractionControl2" }, { "TCSLIP", "dcTractionControlSlip" }, { "ABS", "dcABS" }, { "BB", "dcBrakeBias" }, { "BB-MIG", "dcBrakeBiasMigration" }, { "BMIG", "dcBrakeMigration" }, { "MAP", "dcEnginePower" }, { "MIX", "dcFuelMixture" }, { "SHAPE", "dcThrottleShape" }, { "EPWR", "dcEnginePower" }, { "EBRK", "dcEngineBraking" }, { "TURBO", "dcTurboBoost" }, { "BOOST", "dcBoostLevel" }, { "MGUK", "dcMGUKDeployMode" }, { "ERS", "dcMGUKDeployMode" }, { "SoC", "EnergyERSBatteryPct" }, { "MAP-REGEN", "dcMGUKRegenGain" }, { "ARB", "dcAntiRoll" }, { "FARB", "dcAntiRollFront" }, { "RARB", "dcAntiRollRear" }, { "WJ", "dcWeightJackerRight" }, { "DIFF", "dcDiffPreload" }, { "DIFF ENTRY", "dcDiffEntry" }, { "DIFF MID", "dcDiffMiddle" }, { "DIFF EXIT", "dcDiffExit" }, { "OIL P", "OilPress" }, { "OIL T", "OilTemp" } };
             JObject panels = new JObject();
-            foreach (KeyValuePair<string, string> item in values)
+            foreach (KeyValuePair<string, string> item in panelSources)
             {
                 double? value = Num(Tel(get, item.Value));
                 // A state of charge reported as a fraction becomes a percent, so 0.42 becomes 42.
@@ -499,7 +499,7 @@ namespace DalvaTra
             // to the car's maximum RPM.
             double? blink = Num(Ses(get, "DriverInfo.DriverCarSLBlinkRPM"));
             // rpmPercent needs a positive maximum. For example, 7200 of 8000 gives 90.
-            double? maxRpm = blink ?? Num(e.CarSettings_MaxRPM);
+            double? maxRpm = blink ?? Num(data.CarSettings_MaxRPM);
             double? pitLimit = Num(Ses(get, "WeekendInfo.TrackPitSpeedLimit"));
             if (!pitLimit.HasValue)
             {
@@ -529,7 +529,7 @@ namespace DalvaTra
                 // that rating: two drivers at 2000 give 1109·ln(2 / (2·e^(−2000/1109))) = 2000.
                 // Drivers without a positive rating are left out, and with none the value stays
                 // null.
-                strengthOfField = 1600 * Math.Log(2) * Math.Log((double)reportedIrating.Count / reportedIrating.Sum(r => Math.Exp(-r / (1600.0 * Math.Log(2)))));
+                strengthOfField = 1600 * Math.Log(2) * Math.Log(reportedIrating.Count / reportedIrating.Sum(r => Math.Exp(-r / (1600.0 * Math.Log(2)))));
             }
 
             JObject playerRow = connectedDrivers.OfType<JObject>().FirstOrDefault(PlayerSelf);
@@ -547,8 +547,7 @@ namespace DalvaTra
             // Several of these fields are overwritten below: lap, currentTime, lastTime, lapValid,
             // absActive, tcActive, lapTotal and sessionKey. The values set here are the SimHub
             // fallbacks.
-            object[] values2 = new object[] { new JProperty("connection", "live"), new JProperty("sessionKey", game.SessionId + "|" + referenceKey + "|" + session), new JProperty("referenceKey", referenceKey), new JProperty("carId", CarKey(carIdentity)), new JProperty("car", e.CarModel), new JProperty("session", session), new JProperty("gear", e.Gear), new JProperty("speed", Num(e.SpeedKmh)), new JProperty("rpm", rpm), new JProperty("rpmPercent", rpm.HasValue && maxRpm > 0 ? (rpm / maxRpm) * 100 : (double?)null), new JProperty("fuel", fuel), new JProperty("lap", Num(e.CurrentLap)), new JProperty("pct", Num(Tel(get, "LapDistPct"))), new JProperty("currentTime", Num(e.CurrentLapTime)), new JProperty("lastTime", Num(e.LastLapTime)), new JProperty("lapValid", reference == null ? (bool?)null : reference.LapValid), new JProperty("classBest", classBest > 0 ? classBest : (double?)null), new JProperty("position", playerPosition), new JProperty("positionGain", null), new JProperty("classCount", rivals.Count), new JProperty("sof", strengthOfField), new JProperty("irGain", null), new JProperty("timeLeft", Num(e.SessionTimeLeft)), new JProperty("lapTotal", Num(Tel(get, "SessionLapsTotal"))), new JProperty("incidents", Num(Tel(get, "PlayerCarMyIncidentCount"))), new JProperty("incidentLimit", configuredIncidentLimit), new JProperty("inPit", e.IsInPitLane != 0), new JProperty("pit", e.PitLimiterOn != 0), new JProperty("pitLimit", pitLimit), new JProperty("damage", ((((int)(Num(Tel(get, "SessionFlags")) ?? 0)) & 0x00100000) != 0)), new JProperty("tow", (double)(Num(Tel(get, "PlayerCarTowTime")) ?? 0) > 0), new JProperty("offTrack", Num(Tel(get, "PlayerTrackSurface")) == 0), new JProperty("replay", game.GameReplay || e.IsGameReplay), new JProperty("trackTemp", Num(Tel(get, "TrackTemp"))), new JProperty("wetness", Num(Tel(get, "TrackWetness"))), new JProperty("brake", Num(Tel(get, "Brake"))), new JProperty("throttle", Num(Tel(get, "Throttle"))), new JProperty("absActive", Flag(Tel(get, "BrakeABSactive"))), new JProperty("tcActive", Flag(Tel(get, "TractionControlActive"))), new JProperty("panels", panels), new JProperty("drivers", connectedDrivers), new JProperty("playerClass", playerClass), new JProperty("playerRank", playerRank), new JProperty("multiclass", classes.Count > 1), new JProperty("classRanksKnown", classes.All(c => c.Estimate.HasValue)), new JProperty("currentSectors", SectorTimes(reference == null ? null : reference.CurrentLapSectorTimes, sectorCount)), new JProperty("lastSectors", SectorTimes(reference == null ? null : reference.LastLapSectorTimes, sectorCount)), new JProperty("classSectors", positions) };
-            JObject result = new JObject(values2);
+            JObject result = new JObject(new JProperty("connection", "live"), new JProperty("sessionKey", game.SessionId + "|" + referenceKey + "|" + session), new JProperty("referenceKey", referenceKey), new JProperty("carId", CarKey(carIdentity)), new JProperty("car", data.CarModel), new JProperty("session", session), new JProperty("gear", data.Gear), new JProperty("speed", Num(data.SpeedKmh)), new JProperty("rpm", rpm), new JProperty("rpmPercent", rpm.HasValue && maxRpm > 0 ? (rpm / maxRpm) * 100 : (double?)null), new JProperty("fuel", fuel), new JProperty("lap", Num(data.CurrentLap)), new JProperty("pct", Num(Tel(get, "LapDistPct"))), new JProperty("currentTime", Num(data.CurrentLapTime)), new JProperty("lastTime", Num(data.LastLapTime)), new JProperty("lapValid", reference == null ? (bool?)null : reference.LapValid), new JProperty("classBest", classBest > 0 ? classBest : (double?)null), new JProperty("position", playerPosition), new JProperty("positionGain", null), new JProperty("classCount", rivals.Count), new JProperty("sof", strengthOfField), new JProperty("irGain", null), new JProperty("timeLeft", Num(data.SessionTimeLeft)), new JProperty("lapTotal", Num(Tel(get, "SessionLapsTotal"))), new JProperty("incidents", Num(Tel(get, "PlayerCarMyIncidentCount"))), new JProperty("incidentLimit", configuredIncidentLimit), new JProperty("inPit", data.IsInPitLane != 0), new JProperty("pit", data.PitLimiterOn != 0), new JProperty("pitLimit", pitLimit), new JProperty("damage", ((((int)(Num(Tel(get, "SessionFlags")) ?? 0)) & 0x00100000) != 0)), new JProperty("tow", (Num(Tel(get, "PlayerCarTowTime")) ?? 0) > 0), new JProperty("offTrack", Num(Tel(get, "PlayerTrackSurface")) == 0), new JProperty("replay", game.GameReplay || data.IsGameReplay), new JProperty("trackTemp", Num(Tel(get, "TrackTemp"))), new JProperty("wetness", Num(Tel(get, "TrackWetness"))), new JProperty("brake", Num(Tel(get, "Brake"))), new JProperty("throttle", Num(Tel(get, "Throttle"))), new JProperty("absActive", Flag(Tel(get, "BrakeABSactive"))), new JProperty("tcActive", Flag(Tel(get, "TractionControlActive"))), new JProperty("panels", panels), new JProperty("drivers", connectedDrivers), new JProperty("playerClass", playerClass), new JProperty("playerRank", playerRank), new JProperty("multiclass", classes.Count > 1), new JProperty("classRanksKnown", classes.All(c => c.Estimate.HasValue)), new JProperty("currentSectors", SectorTimes(reference == null ? null : reference.CurrentLapSectorTimes, sectorCount)), new JProperty("lastSectors", SectorTimes(reference == null ? null : reference.LastLapSectorTimes, sectorCount)), new JProperty("classSectors", positions));
             result["sectorCount"] = sectorCount;
             result["sectorStarts"] = boundaries;
             result["sectorCountSource"] = boundaries.Count > 0 ? "iRacing.SplitTimeInfo" : sectorCount > 0 ? "SimHub" : "unavailable";
@@ -576,7 +575,7 @@ namespace DalvaTra
             result["sessionTime"] = Values.T(Num(Tel(get, "SessionTime")));
 
             // Track identity fields overwrite any existing key of the same name.
-            foreach (JProperty local in TrackIdentity.Read(get, eventSession, e.TrackName).Properties())
+            foreach (JProperty local in TrackIdentity.Read(get, eventSession, data.TrackName).Properties())
             {
                 result[local.Name] = local.Value;
             }
@@ -592,9 +591,9 @@ namespace DalvaTra
             result["referenceTrackPath"] = TrackIdentity.Field(get, eventSession, "TrackName");
 
             // This replaces the reference car's lapValid set above.
-            result["lapValid"] = Values.T(e.IsLapValid && !e.LapInvalidated);
-            result["absActive"] = (JToken)(e.ABSActive != 0 || Flag(Tel(get, "BrakeABSactive")));
-            result["tcActive"] = (JToken)(e.TCActive != 0 || Flag(Tel(get, "TractionControlActive")));
+            result["lapValid"] = Values.T(data.IsLapValid && !data.LapInvalidated);
+            result["absActive"] = data.ABSActive != 0 || Flag(Tel(get, "BrakeABSactive"));
+            result["tcActive"] = data.TCActive != 0 || Flag(Tel(get, "TractionControlActive"));
 
             // The lap total is only given in races. Elsewhere it is null.
             result["lapTotal"] = Values.T(session == "Race" ? RaceClassification.ScheduledLaps(eventSession, Num(Tel(get, "SessionNum")), Tel(get, "SessionLapsTotal")) : null);
@@ -612,10 +611,10 @@ namespace DalvaTra
                 Flag(isInGarage) ||
                 Num(Tel(get, "PlayerTrackSurface")) == -1;
 
-            double? playerSatelliteFlags = Num(At(sessionFlags, playerIndex));
+            double? playerFlags = Num(At(sessionFlags, playerIndex));
             // The player's own car flags are used first, then the global SessionFlags. The bit
             // tested is the one the rows report as FINISHED.
-            result["raceFinished"] = session == "Race" && ((((int)(playerSatelliteFlags ?? Num(Tel(get, "SessionFlags")) ?? 0)) & 0x00000001) != 0 || Num(Tel(get, "SessionState")) == 6);
+            result["raceFinished"] = session == "Race" && ((((int)(playerFlags ?? Num(Tel(get, "SessionFlags")) ?? 0)) & 0x00000001) != 0 || Num(Tel(get, "SessionState")) == 6);
 
             if (SessionStandings.Timed(session))
             {
@@ -634,8 +633,8 @@ namespace DalvaTra
             return result;
         }
 
-        private static string OpponentClassID(Opponent e) { return e.CarClassID ?? ""; }
-        private static bool PlayerSelf(JObject e) { return Values.B(e["self"]); }
-        private static bool PositiveNumber(double? e) { return e > 0; }
+        private static string OpponentClassID(Opponent opponent) { return opponent.CarClassID ?? ""; }
+        private static bool PlayerSelf(JObject row) { return Values.B(row["self"]); }
+        private static bool PositiveNumber(double? value) { return value > 0; }
     }
 }
