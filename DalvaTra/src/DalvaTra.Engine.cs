@@ -520,10 +520,9 @@ namespace DalvaTra {
       // Once the sim reports a lastTime that differs from the one seen before the crossing, it
       // overwrites the estimated time and the measured markers are dropped.
       if (completedHistory != null && Values.B(completedHistory["measured"])) {
-        var elapsedExcludedCrossing = measuredTime;
-        if (elapsedExcludedCrossing > 0 && !SameLapTime(elapsedExcludedCrossing,
+        if (measuredTime > 0 && !SameLapTime(measuredTime,
             Values.N(completedHistory["previousTime"]))) {
-          completedHistory["time"] = elapsedExcludedCrossing.Value;
+          completedHistory["time"] = measuredTime.Value;
           completedHistory.Remove("measured");
           completedHistory.Remove("previousTime");
         }
@@ -531,20 +530,20 @@ namespace DalvaTra {
       if (completedHistory != null && !(Values.N(f["lastTime"]) > 0)) f["lastTime"] = completedHistory["time"].DeepClone();
       f["lastLapValid"] = completedHistory != null ? Values.T(Valid(completedHistory)) :
         pendingInvalidLaps.Contains(lastCompleted) ? Values.T(false) : null;
-      var completedCompareable = !pendingInvalidLaps.Contains(lastCompleted) &&
+      var completedComparable = !pendingInvalidLaps.Contains(lastCompleted) &&
         (completedHistory != null ? Valid(completedHistory) :
          simBestLap == lastCompleted && SameLapTime(Values.N(f["lastTime"]), simBest));
-      f["lastLapRecord"] = completedCompareable && SameLapTime(Values.N(f["lastTime"]), bestTime) &&
+      f["lastLapRecord"] = completedComparable && SameLapTime(Values.N(f["lastTime"]), bestTime) &&
         AtClassRecord(Values.N(f["lastTime"]), Values.N(f["classBest"]), solo);
       f["outLap"] = trackLeft || !nearCompleted;
       if (displayTimingUnavailable) {
         // While paused, the last estimate of the same session is kept.
         var cachedSameSession = Values.S(State["sessionKey"]) == sessionKey;
         foreach (var key in new[] { "delta", "deltaPhase", "deltaSource" })
-          f[key] = (JToken)null;
+          f[key] = null;
         f["outLap"] = false;
         f["estimated"] = cachedSameSession && State["estimated"] != null
-          ? State["estimated"].DeepClone() : (JToken)null;
+          ? State["estimated"].DeepClone() : null;
       }
       f["timingPaused"] = displayTimingUnavailable;
       // Averaged laps are clamped to 1..20, default 3.
