@@ -11,7 +11,7 @@ namespace DalvaTra {
         private string player = "";
         public void Clear() { stored.Clear(); player = ""; }
         private static double? Number(object v) { return Values.N(Values.T(v)); }
-        private static string Texts(object v) { return Convert.ToString(v, CultureInfo.InvariantCulture) ?? ""; }
+        private static string Text(object v) { return Convert.ToString(v, CultureInfo.InvariantCulture) ?? ""; }
         /// <summary>
         /// Only these three session names are ranked. Apply returns early for every other session,
         /// so race standings are never touched.
@@ -28,7 +28,7 @@ namespace DalvaTra {
             if (number != null) return sessions.FirstOrDefault(s => Number(Telemetry.Get(s, "SessionNum")) == number);
             // Any type other than "Practice" searches for "qual". Zero or several matches return
             // null rather than guessing.
-            var fallback = sessions.Where(s => Texts(Telemetry.Get(s, "SessionType")).IndexOf(type == "Practice" ? "practice" : "qual", StringComparison.OrdinalIgnoreCase) >= 0).ToList();
+            var fallback = sessions.Where(s => Text(Telemetry.Get(s, "SessionType")).IndexOf(type == "Practice" ? "practice" : "qual", StringComparison.OrdinalIgnoreCase) >= 0).ToList();
             return fallback.Count == 1 ? fallback[0] : null;
         }
         public static string Key(object metadata, string fallback) {
@@ -52,12 +52,12 @@ namespace DalvaTra {
             // Rows with a null or negative CarIdx, the pace car and spectators are dropped, so
             // CarIdx in metaRows always has a value.
             var metaRows = metadata.Where(m => Number(Telemetry.Get(m, "CarIdx")) >= 0 && Number(Telemetry.Get(m, "CarIsPaceCar")) != 1 && Number(Telemetry.Get(m, "IsSpectator")) != 1).ToList();
-            var valid = new HashSet<string>(metaRows.Select(m => Key(m, Texts(Telemetry.Get(m, "UserName")))));
+            var valid = new HashSet<string>(metaRows.Select(m => Key(m, Text(Telemetry.Get(m, "UserName")))));
             // With no metadata every row is kept. Rows are cloned so the caller's array is not
             // modified.
             var output = new JArray(rows.OfType<JObject>().Where(r => metadata.Count == 0 || valid.Contains(Values.S(r["resultKey"]))).Select(r => r.DeepClone()));
             var local = metadata.FirstOrDefault(m => Number(Telemetry.Get(m, "CarIdx")) == playerIndex);
-            string localKey = local == null ? "" : Key(local, Texts(Telemetry.Get(local, "UserName")));
+            string localKey = local == null ? "" : Key(local, Text(Telemetry.Get(local, "UserName")));
             // The self flags are only rewritten when the local car is found in metadata.
             if (localKey.Length > 0) foreach (var row in output.OfType<JObject>()) row["self"] = Values.S(row["resultKey"]) == localKey;
             var positions = Telemetry.Get(session, "ResultsPositions") as IEnumerable;
@@ -89,14 +89,14 @@ namespace DalvaTra {
                 var meta = metadata.FirstOrDefault(m => Number(Telemetry.Get(m, "CarIdx")) == car);
                 if (car < 0 || meta == null || Number(Telemetry.Get(meta, "CarIsPaceCar")) == 1 || Number(Telemetry.Get(meta, "IsSpectator")) == 1) continue;
                 double? best = Number(Telemetry.Get(item, "FastestTime")), laps = Number(Telemetry.Get(item, "LapsComplete"));
-                string key = Key(meta, Texts(Telemetry.Get(meta, "UserName")));
+                string key = Key(meta, Text(Telemetry.Get(meta, "UserName")));
                 var row = output.OfType<JObject>().FirstOrDefault(r => Values.S(r["resultKey"]) == key);
                 if (row == null) {
-                    string name = Texts(Telemetry.Get(meta, "UserName")), cls = Texts(Telemetry.Get(meta, "CarClassID")), licence = Texts(Telemetry.Get(meta, "LicString"));
+                    string name = Text(Telemetry.Get(meta, "UserName")), cls = Text(Telemetry.Get(meta, "CarClassID")), licence = Text(Telemetry.Get(meta, "LicString"));
                     row = new JObject(new JProperty("id", name), new JProperty("resultKey", Key(meta, name)), new JProperty("carIndex", car), new JProperty("classId", cls),
-                        new JProperty("category", Texts(Telemetry.Get(meta, "CarClassShortName"))), new JProperty("rank", ranks.TryGetValue(cls, out var rank) ? rank : 0),
-                        new JProperty("number", Texts(Telemetry.Get(meta, "CarNumber"))), new JProperty("country", Nationalities.FromDriver(meta)),
-                        new JProperty("brand", Telemetry.Brand(Texts(Telemetry.Get(meta, "CarScreenName")) + " " + Texts(Telemetry.Get(meta, "CarPath")))),
+                        new JProperty("category", Text(Telemetry.Get(meta, "CarClassShortName"))), new JProperty("rank", ranks.TryGetValue(cls, out var rank) ? rank : 0),
+                        new JProperty("number", Text(Telemetry.Get(meta, "CarNumber"))), new JProperty("country", Nationalities.FromDriver(meta)),
+                        new JProperty("brand", Telemetry.Brand(Text(Telemetry.Get(meta, "CarScreenName")) + " " + Text(Telemetry.Get(meta, "CarPath")))),
                         new JProperty("licence", licence.Length > 0 ? licence.Substring(0, 1).ToUpperInvariant() : ""), new JProperty("rating", Number(Telemetry.Get(meta, "IRating")) > 0 ? Number(Telemetry.Get(meta, "IRating")) / 1000 : null),
                         new JProperty("self", car == playerIndex), new JProperty("connected", false), new JProperty("gap", null), new JProperty("flags", new JArray()));
                     Name(row, name);
@@ -105,7 +105,7 @@ namespace DalvaTra {
                 // The best time only ever improves. A slower or missing time leaves it unchanged.
                 if (best > 0 && (!(Values.N(row["best"]) > 0) || best < Values.N(row["best"]))) row["best"] = Values.T(best);
                 row["participated"] = true;
-                row["completedLaps"] = (double)Math.Max(Values.Num(row["completedLaps"], 0d), laps ?? 0);
+                row["completedLaps"] = Math.Max(Values.Num(row["completedLaps"], 0d), laps ?? 0);
                 row["last"] = Values.T(Number(Telemetry.Get(item, "LastTime")));
                 // ClassPosition is zero-based, so 0 becomes pos 1.
                 if (Number(Telemetry.Get(item, "ClassPosition")) >= 0) row["pos"] = Values.T(Number(Telemetry.Get(item, "ClassPosition")) + 1);
@@ -133,7 +133,7 @@ namespace DalvaTra {
                 if (existing == null && !Values.B(row["participated"]) && !Values.B(row["connected"]) && !(Values.N(row["best"]) > 0) && Values.Num(row["completedLaps"], 0d) <= 0 && rowKey != player) continue;
                 var merged = (JObject)row.DeepClone();
                 if (existing != null && Values.N(existing["best"]) > 0 && (!(Values.N(merged["best"]) > 0) || Values.N(existing["best"]) < Values.N(merged["best"]))) merged["best"] = existing["best"].DeepClone();
-                if (existing != null) merged["completedLaps"] = (double)Math.Max(Values.Num(existing["completedLaps"], 0d), Values.Num(merged["completedLaps"], 0d));
+                if (existing != null) merged["completedLaps"] = Math.Max(Values.Num(existing["completedLaps"], 0d), Values.Num(merged["completedLaps"], 0d));
                 stored[rowKey] = merged;
             }
             foreach (var item in stored) item.Value["self"] = player.Length > 0 && item.Key == player;
