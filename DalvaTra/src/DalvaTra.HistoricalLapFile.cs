@@ -59,17 +59,17 @@ namespace DalvaTra {
       if (!string.Equals(Clean(Cstr(b, 144), true), Clean(car, true), StringComparison.OrdinalIgnoreCase)
           || !string.Equals(Clean(Cstr(b, 1342), false), Clean(track, false), StringComparison.OrdinalIgnoreCase)) return null;
       double time = Float(b, 1460);
-      int sampleCount = I32(b, 1468);
+      int segmentCount = I32(b, 1468);
       // Segment headers are 32 bytes each from 1472; sample data begins right after the last
       // header.
-      if (!Finite(time) || time <= 0 || time >= 86400 || sampleCount < 1 || sampleCount > 256 || 1472 + 32 * sampleCount > b.Length) return null;
+      if (!Finite(time) || time <= 0 || time >= 86400 || segmentCount < 1 || segmentCount > 256 || 1472 + 32 * segmentCount > b.Length) return null;
 
-      int sampleOffset = 1472 + 32 * sampleCount;
+      int sampleOffset = 1472 + 32 * segmentCount;
       double expectedStart = 0;
       double lapElapsed = 0;
       System.Collections.Generic.List<Tuple<double, double>> trace = new System.Collections.Generic.List<Tuple<double, double>>();
       JArray sectors = new JArray();
-      for (int segment = 0; segment < sampleCount; segment++) {
+      for (int segment = 0; segment < segmentCount; segment++) {
         int header = 1472 + 32 * segment;
         int count = I32(b, header + 8);
         double start = Float(b, header);
@@ -98,24 +98,24 @@ namespace DalvaTra {
       // Every byte must be consumed, and the segment durations must sum to the lap time within 3
       // ms.
       if (sampleOffset != b.Length || expectedStart <= 0 || Math.Abs(lapElapsed - time) > .003) return null;
-      JArray legacySectors = new JArray();
-      int legacySampleCount = 2001;
+      JArray resampled = new JArray();
+      int resampledCount = 2001;
       int traceIndex = 1;
       // Resample onto 2001 evenly spaced positions from 0 to the last segment end; an end of 1.0
       // gives a step of 0.0005.
-      for (int legacySample = 0; legacySample <= legacySampleCount - 1; legacySample++) {
-        double targetDistance = expectedStart * legacySample / (legacySampleCount - 1.0);
+      for (int point = 0; point <= resampledCount - 1; point++) {
+        double targetDistance = expectedStart * point / (resampledCount - 1.0);
         while (traceIndex < trace.Count - 1 && trace[traceIndex].Item1 < targetDistance) traceIndex++;
         Tuple<double, double> previous = trace[traceIndex - 1], next = trace[traceIndex];
-        legacySectors.Add((double)(previous.Item2 + (next.Item2 - previous.Item2) * (targetDistance - previous.Item1) /
-          (next.Item1 - previous.Item1)));
+        resampled.Add(previous.Item2 + (next.Item2 - previous.Item2) * (targetDistance - previous.Item1) /
+          (next.Item1 - previous.Item1));
       }
       // Endpoints are pinned exactly so interpolation rounding cannot shift the start or the lap
       // time.
-      legacySectors[0] = 0;
-      legacySectors[legacySampleCount - 1] = time;
+      resampled[0] = 0;
+      resampled[resampledCount - 1] = time;
       return new JObject(new JProperty("time", time), new JProperty("valid", true), new JProperty("traceVersion", 2),
-        new JProperty("source", "iRacing-blap"), new JProperty("trace", legacySectors), new JProperty("sectors", sectors));
+        new JProperty("source", "iRacing-blap"), new JProperty("trace", resampled), new JProperty("sectors", sectors));
     }
   }
 }
