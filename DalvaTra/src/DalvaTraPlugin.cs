@@ -145,7 +145,7 @@ namespace DalvaTra {
    // Clamped to 1..20 with 3 as the fallback, so 0 becomes 1 and 50 becomes 20.
    sv["fuelAverageLaps"]=Math.Max(1,Math.Min(20,(int)Values.Num(sv["fuelAverageLaps"],3)));
    // Clamped to 0..95 with 25 as the fallback.
-   sv["rpmStart"]=(double)Math.Max(0,Math.Min(95,Values.Num(sv["rpmStart"],25)));
+   sv["rpmStart"]=Math.Max(0,Math.Min(95,Values.Num(sv["rpmStart"],25)));
    foreach(string side in new[]{"left","right"}){
     // Duplicate module names are removed. A missing side or active array throws and rejects the
     // whole configuration.
@@ -184,8 +184,7 @@ namespace DalvaTra {
     try{
      var raw=Telemetry.Read(game,manager.GetPropertyValue);
      engine.Accept(raw,(JObject)config["global"]["settings"],time);
-     var activeRaw=raw;
-     string activeCar=Values.S(activeRaw["carId"]);
+     string activeCar=Values.S(raw["carId"]);
      // Each newly seen car ID is recorded once and marked for saving.
      if(activeCar.Length>0&&cars[activeCar]==null){cars[activeCar]=Values.S(raw["car"]);revision++;dirty=true;}
     }catch(Exception x){engine.State=new JObject(new JProperty("connection","lost"));if(diagnostic!=x.Message){diagnostic=x.Message;Log("Telemetry: "+x);}}

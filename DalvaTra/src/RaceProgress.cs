@@ -134,7 +134,7 @@ namespace DalvaTra {
                 }
 
                 // Cars failing the checks keep their last stored progress.
-                car["raceProgress"] = Values.T((object)(entry == null ? (double?)null : entry.Progress));
+                car["raceProgress"] = Values.T(entry == null ? (double?)null : entry.Progress);
             }
 
             if (Num(frame["raceState"], 0) >= 4 && Num(frame["raceState"], 0) < 6)
@@ -162,7 +162,7 @@ namespace DalvaTra {
             foreach (var car in cars) {
                 var progress = N(car["raceProgress"]);
 
-                car["lapDiff"] = Values.T((object)(progress.HasValue && own.HasValue ? (double?)LapRelation(progress.Value, own.Value, N(car["gap"])) : null));
+                car["lapDiff"] = Values.T(progress.HasValue && own.HasValue ? (double?)LapRelation(progress.Value, own.Value, N(car["gap"])) : null);
             }
         }
     }
